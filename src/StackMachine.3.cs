@@ -1,9 +1,245 @@
 using System;
+using System.Reflection;
 
 public partial class StackMachine
 {
+    /// <summary>
+    /// A value or reference on the evaluation stack, readable in each of the forms the
+    /// instructions need.
+    /// </summary>
+    private abstract class Operand
+    {
+        public abstract Type GetClrType();
+
+        public abstract TypeCode GetTypeCode();
+
+        public abstract Operand Dereference();
+
+        public abstract Operand Clone();
+
+        public abstract object GetValue();
+
+        public abstract void SetValue(object other);
+
+        public abstract bool IsNull();
+
+        public abstract bool ToBoolean();
+
+        public abstract char ToChar();
+
+        public abstract byte ToByte();
+
+        public abstract sbyte ToSByte();
+
+        public abstract short ToInt16();
+
+        public abstract int ToInt322();
+
+        public abstract long ToInt642();
+
+        public abstract ushort ToUInt16();
+
+        public abstract uint ToUInt32();
+
+        public abstract ulong ToUInt64();
+
+        public abstract float ToSingle();
+
+        public abstract double ToDouble();
+
+        public abstract IntPtr ToIntPtr();
+
+        public abstract UIntPtr ToUIntPtr();
+
+        public abstract unsafe void* ToVoidPointer();
+
+        public abstract object ChangeType(Type type, bool fromUnsigned);
+    }
+
+    /// <summary>
+    /// Gives every member a default, so each operand class overrides only the forms it holds. A
+    /// form the operand does not have throws InvalidOperationException.
+    /// </summary>
+    private abstract class EmptyValue : Operand
+    {
+        public override Type GetClrType()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override TypeCode GetTypeCode()
+        {
+            // Compare orders Object operands by reference.
+            return TypeCode.Object;
+        }
+
+        public override Operand Dereference()
+        {
+            return this;
+        }
+
+        public override Operand Clone()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override object GetValue()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override void SetValue(object other)
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override bool IsNull()
+        {
+            return false;
+        }
+
+        public override bool ToBoolean()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override char ToChar()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override byte ToByte()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override sbyte ToSByte()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override short ToInt16()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override int ToInt322()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override long ToInt642()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override ushort ToUInt16()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override uint ToUInt32()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override ulong ToUInt64()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override float ToSingle()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override double ToDouble()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override IntPtr ToIntPtr()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override UIntPtr ToUIntPtr()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override unsafe void* ToVoidPointer()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public override object ChangeType(Type type, bool fromUnsigned)
+        {
+            throw new InvalidOperationException();
+        }
+    }
+
     private sealed partial class Int32Value : EmptyValue
     {
+        private int intValue;
+
+        public Int32Value(int other)
+        {
+            this.intValue = other;
+        }
+
+        public override Type GetClrType() => typeof(int);
+
+        public override TypeCode GetTypeCode()
+        {
+            return TypeCode.Int32;
+        }
+
+        public override Operand Clone()
+        {
+            return new Int32Value(this.intValue);
+        }
+
+        public override object GetValue()
+        {
+            return (int)this.intValue;
+        }
+
+        public override void SetValue(object other)
+        {
+            this.intValue = Convert.ToInt32(other);
+        }
+
+        public override bool ToBoolean()
+        {
+            return this.intValue != 0;
+        }
+
+        public override char ToChar()
+        {
+            return (char)this.intValue;
+        }
+
+        public override sbyte ToSByte()
+        {
+            return (sbyte)this.intValue;
+        }
+
+        public override short ToInt16()
+        {
+            return (short)this.intValue;
+        }
+
+        public override int ToInt322()
+        {
+            return this.intValue;
+        }
+
+        public override long ToInt642()
+        {
+            return this.intValue;
+        }
+
         public override byte ToByte()
         {
             // Unchecked: keeps the low 8 bits, so 300 becomes 44.
@@ -278,6 +514,11 @@ public partial class StackMachine
     {
         private float floatValue;
 
+        public SingleValue(float other)
+        {
+            this.floatValue = other;
+        }
+
         public override Type GetClrType() => typeof(float);
 
         public override TypeCode GetTypeCode() => TypeCode.Single;
@@ -401,9 +642,11 @@ public partial class StackMachine
                 return checked((int)this.floatValue);
             case TypeCode.UInt32:
                 return checked((uint)this.floatValue);
+            case TypeCode.Int64:
+                return checked((long)this.floatValue);
             case TypeCode.UInt64:
                 return checked((ulong)this.floatValue);
-            // Targets not listed, including Int64, Single and Double, throw ArgumentException.
+            // Targets not listed, including Single and Double, throw ArgumentException.
             default:
                 throw new ArgumentException();
             }
@@ -413,6 +656,11 @@ public partial class StackMachine
     private sealed partial class DoubleValue : EmptyValue
     {
         private double doubleValue;
+
+        public DoubleValue(double other)
+        {
+            this.doubleValue = other;
+        }
 
         public override Type GetClrType()
         {
@@ -470,6 +718,183 @@ public partial class StackMachine
         public override char ToChar()
         {
             return (char)(ushort)this.doubleValue;
+        }
+
+        public override byte ToByte()
+        {
+            return (byte)this.doubleValue;
+        }
+
+        public override ushort ToUInt16()
+        {
+            return (ushort)this.doubleValue;
+        }
+
+        public override uint ToUInt32()
+        {
+            return (uint)this.doubleValue;
+        }
+
+        public override ulong ToUInt64()
+        {
+            return (ulong)this.doubleValue;
+        }
+
+        public override float ToSingle()
+        {
+            return (float)this.doubleValue;
+        }
+
+        public override double ToDouble()
+        {
+            return this.doubleValue;
+        }
+
+        public override IntPtr ToIntPtr()
+        {
+            return new IntPtr(IntPtr.Size != 4 ? (long)this.doubleValue : (int)this.doubleValue);
+        }
+
+        public override UIntPtr ToUIntPtr()
+        {
+            return new UIntPtr(IntPtr.Size != 4 ? (ulong)this.doubleValue : (uint)this.doubleValue);
+        }
+
+        public override object ChangeType(Type type, bool fromUnsigned)
+        {
+            if (type == typeof(IntPtr))
+            {
+                return new IntPtr(checked((long)this.doubleValue));
+            }
+
+            if (type == typeof(UIntPtr))
+            {
+                return new UIntPtr(checked((ulong)this.doubleValue));
+            }
+
+            switch (Type.GetTypeCode(type))
+            {
+            case TypeCode.SByte:
+                return fromUnsigned ? checked((sbyte)(uint)this.doubleValue) : checked((sbyte)this.doubleValue);
+            case TypeCode.Byte:
+                return checked((byte)this.doubleValue);
+            case TypeCode.Int16:
+                return fromUnsigned ? checked((short)(uint)this.doubleValue) : checked((short)this.doubleValue);
+            case TypeCode.UInt16:
+                return checked((ushort)this.doubleValue);
+            case TypeCode.Int32:
+                return checked((int)this.doubleValue);
+            case TypeCode.UInt32:
+                return checked((uint)this.doubleValue);
+            case TypeCode.Int64:
+                return checked((long)this.doubleValue);
+            case TypeCode.UInt64:
+                return checked((ulong)this.doubleValue);
+            default:
+                throw new ArgumentException();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The unsigned reading of an Int32Value's bits, as Dereference gives it.
+    /// </summary>
+    private sealed class UInt32Value : EmptyValue
+    {
+        private uint uintValue;
+
+        public UInt32Value(uint other)
+        {
+            this.uintValue = other;
+        }
+
+        public override float ToSingle()
+        {
+            return this.uintValue;
+        }
+
+        public override double ToDouble()
+        {
+            return this.uintValue;
+        }
+    }
+
+    /// <summary>
+    /// The unsigned reading of an Int64Value's bits, as Dereference gives it.
+    /// </summary>
+    private sealed class UInt64Value : EmptyValue
+    {
+        private ulong ulongValue;
+
+        public UInt64Value(ulong other)
+        {
+            this.ulongValue = other;
+        }
+
+        public override float ToSingle()
+        {
+            return this.ulongValue;
+        }
+
+        public override double ToDouble()
+        {
+            return this.ulongValue;
+        }
+    }
+
+    /// <summary>
+    /// Holds an unmanaged pointer as a boxed System.Reflection.Pointer, with its pointer type. It
+    /// takes part in arithmetic as an unsigned native integer.
+    /// </summary>
+    private sealed class PointerValue : EmptyValue
+    {
+        private object pointerValue;
+        private Type pointerType;
+
+        public PointerValue(object value, Type type)
+        {
+            this.pointerValue = value;
+            this.pointerType = type;
+        }
+
+        public override Type GetClrType()
+        {
+            return this.pointerType;
+        }
+
+        public override TypeCode GetTypeCode()
+        {
+            return IntPtr.Size == 4 ? TypeCode.UInt32 : TypeCode.UInt64;
+        }
+
+        public override Operand Clone()
+        {
+            return new PointerValue(this.pointerValue, this.pointerType);
+        }
+
+        public override object GetValue()
+        {
+            return this.pointerValue;
+        }
+
+        public override unsafe int ToInt322()
+        {
+            return (int)Pointer.Unbox(this.pointerValue);
+        }
+
+        public override unsafe uint ToUInt32()
+        {
+            return (uint)Pointer.Unbox(this.pointerValue);
+        }
+
+        public override unsafe long ToInt642()
+        {
+            return (long)Pointer.Unbox(this.pointerValue);
+        }
+
+        public override unsafe ulong ToUInt64()
+        {
+            return (ulong)Pointer.Unbox(this.pointerValue);
         }
     }
 }

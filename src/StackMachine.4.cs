@@ -2,6 +2,24 @@ public partial class StackMachine {
 
     private sealed partial class HandleValue : StackMachine.EmptyValue {
 
+        private object boxedValue;
+
+        public HandleValue(object value) {
+            SetValue(value);
+        }
+
+        public override System.Type GetClrType() {
+            return boxedValue == null ? typeof(object) : boxedValue.GetType();
+        }
+
+        public override StackMachine.Operand Clone() {
+            return new StackMachine.HandleValue(boxedValue);
+        }
+
+        public override object GetValue() {
+            return boxedValue;
+        }
+
         public override void SetValue(object value) {
             // Only null or a boxed value type may be stored here; any reference-type object
             // throws.
@@ -60,6 +78,10 @@ public partial class StackMachine {
 
         private StackMachine.Operand inner;
 
+        public WrappedItem(StackMachine.Operand inner) {
+            this.inner = inner;
+        }
+
         public override System.Type GetClrType() {
             return inner.GetClrType();
         }
@@ -89,6 +111,11 @@ public partial class StackMachine {
 
         private StackMachine.Operand first;
         private StackMachine.Operand second;
+
+        public ConversionOperand(StackMachine.Operand first, StackMachine.Operand second) {
+            this.first = first;
+            this.second = second;
+        }
 
         public override System.Type GetClrType() {
             return first.GetClrType();
@@ -238,6 +265,10 @@ public partial class StackMachine {
         private System.IntPtr nativeValue;
         private StackMachine.Operand wrapped;
 
+        public IntPtrHolder(System.IntPtr value) {
+            SetValue(value);
+        }
+
         private static StackMachine.Operand FromIntPtr(System.IntPtr value) {
             // A size of 4 means a 32-bit process. The value then fits an Int32Value; otherwise it
             // is held as an Int64Value.
@@ -337,6 +368,10 @@ public partial class StackMachine {
         private System.UIntPtr nativeValue;
         private StackMachine.Operand wrapped;
 
+        public UIntPtrHolder(System.UIntPtr value) {
+            SetValue(value);
+        }
+
         private static StackMachine.Operand FromUIntPtr(System.UIntPtr value) {
             if (System.IntPtr.Size == 4) {
                 // The cast keeps the 32-bit pattern in an unchecked context, so UIntPtr 4294967295
@@ -435,6 +470,10 @@ public partial class StackMachine {
 
         private System.Enum enumValue;
         private StackMachine.Operand wrapped;
+
+        public EnumHolder(System.Enum value) {
+            SetValue(value);
+        }
 
         private static StackMachine.Operand FromEnum(System.Enum value) {
             switch (value.GetTypeCode()) {
@@ -563,6 +602,11 @@ public partial class StackMachine {
 
         private System.IntPtr address;
         private System.Type type;
+
+        public PointerHolder(System.IntPtr address, System.Type type) {
+            this.address = address;
+            this.type = type;
+        }
 
         public override System.Type GetClrType() {
             return typeof(System.Reflection.Pointer);

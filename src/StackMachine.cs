@@ -1,8 +1,200 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 
 public partial class StackMachine
 {
+    private readonly Stack<Operand> stack = new Stack<Operand>();
+
+    /// <summary>
+    /// Puts a CLR value on the stack as the operand for its type, the value's own type when none
+    /// is given.
+    /// </summary>
+    public void Push(object value, Type type = null)
+    {
+        this.stack.Push(CreateOperand(value, type ?? value.GetType()));
+    }
+
+    /// <summary>
+    /// Removes the top operand and returns its value.
+    /// </summary>
+    public object Pop()
+    {
+        return this.stack.Pop().GetValue();
+    }
+
+    /// <summary>
+    /// Runs one instruction: pops its operands (the right-hand one is on top), runs the operation
+    /// and pushes the result. Any other instruction throws InvalidOperationException.
+    /// </summary>
+    public void Execute(OpCode opCode, object operand = null)
+    {
+        string name = opCode.Name;
+        bool checkOverflow = name.Contains(".ovf");
+        bool isUnsigned = name.EndsWith(".un");
+        switch (name)
+        {
+            case "sub":
+            case "sub.ovf":
+            case "sub.ovf.un":
+                ExecuteBinary((a, b) => Subtract(a, b, checkOverflow, isUnsigned));
+                break;
+            case "mul":
+            case "mul.ovf":
+            case "mul.ovf.un":
+                ExecuteBinary((a, b) => Multiply(a, b, checkOverflow, isUnsigned));
+                break;
+            case "div":
+            case "div.un":
+                ExecuteBinary((a, b) => Divide(a, b, isUnsigned));
+                break;
+            case "rem":
+            case "rem.un":
+                ExecuteBinary((a, b) => Remainder(a, b, isUnsigned));
+                break;
+            case "neg":
+                this.stack.Push(Negate(this.stack.Pop()));
+                break;
+            case "and":
+                ExecuteBinary(BitwiseAnd);
+                break;
+            case "or":
+                ExecuteBinary(BitwiseOr);
+                break;
+            case "xor":
+                ExecuteBinary(BitwiseXor);
+                break;
+            case "not":
+                this.stack.Push(BitwiseNot(this.stack.Pop()));
+                break;
+            case "shl":
+                ExecuteBinary(ShiftLeft);
+                break;
+            case "shr":
+            case "shr.un":
+                ExecuteBinary((a, b) => ShiftRight(a, b, isUnsigned));
+                break;
+            // The fallback is the one that gives 0 when Compare cannot order the operands.
+            case "ceq":
+                ExecuteBinary((a, b) => new Int32Value(Compare(a, b, false, 1) == 0 ? 1 : 0));
+                break;
+            case "cgt":
+            case "cgt.un":
+                ExecuteBinary((a, b) => new Int32Value(Compare(a, b, isUnsigned, 0) > 0 ? 1 : 0));
+                break;
+            case "clt":
+            case "clt.un":
+                ExecuteBinary((a, b) => new Int32Value(Compare(a, b, isUnsigned, 0) < 0 ? 1 : 0));
+                break;
+            case "conv.i1":
+                Push(this.stack.Pop().ToSByte());
+                break;
+            case "conv.i2":
+                Push(this.stack.Pop().ToInt16());
+                break;
+            case "conv.i4":
+                Push(this.stack.Pop().ToInt322());
+                break;
+            case "conv.i8":
+                Push(this.stack.Pop().ToInt642());
+                break;
+            case "conv.u1":
+                Push(this.stack.Pop().ToByte());
+                break;
+            case "conv.u2":
+                Push(this.stack.Pop().ToUInt16());
+                break;
+            case "conv.u4":
+                Push(this.stack.Pop().ToUInt32());
+                break;
+            case "conv.u8":
+                Push(this.stack.Pop().ToUInt64());
+                break;
+            case "conv.r4":
+                Push(this.stack.Pop().ToSingle());
+                break;
+            case "conv.r8":
+                Push(this.stack.Pop().ToDouble());
+                break;
+            case "conv.ovf.i1":
+            case "conv.ovf.i1.un":
+                Push(this.stack.Pop().ChangeType(typeof(sbyte), isUnsigned));
+                break;
+            case "conv.ovf.i2":
+            case "conv.ovf.i2.un":
+                Push(this.stack.Pop().ChangeType(typeof(short), isUnsigned));
+                break;
+            case "conv.ovf.i4":
+            case "conv.ovf.i4.un":
+                Push(this.stack.Pop().ChangeType(typeof(int), isUnsigned));
+                break;
+            case "conv.ovf.i8":
+            case "conv.ovf.i8.un":
+                Push(this.stack.Pop().ChangeType(typeof(long), isUnsigned));
+                break;
+            case "conv.ovf.u1":
+            case "conv.ovf.u1.un":
+                Push(this.stack.Pop().ChangeType(typeof(byte), isUnsigned));
+                break;
+            case "conv.ovf.u2":
+            case "conv.ovf.u2.un":
+                Push(this.stack.Pop().ChangeType(typeof(ushort), isUnsigned));
+                break;
+            case "conv.ovf.u4":
+            case "conv.ovf.u4.un":
+                Push(this.stack.Pop().ChangeType(typeof(uint), isUnsigned));
+                break;
+            case "conv.ovf.u8":
+            case "conv.ovf.u8.un":
+                Push(this.stack.Pop().ChangeType(typeof(ulong), isUnsigned));
+                break;
+            case "conv.r.un":
+                Push(this.stack.Pop().ChangeType(typeof(double), true));
+                break;
+            default:
+                throw new InvalidOperationException();
+        }
+    }
+
+    private void ExecuteBinary(Func<Operand, Operand, Operand> operation)
+    {
+        var right = this.stack.Pop();
+        this.stack.Push(operation(this.stack.Pop(), right));
+    }
+
+    /// <summary>
+    /// Builds the operand that holds a value of the given type in its stack form: the integers
+    /// up to 32 bits as Int32Value and the 64-bit ones as Int64Value, unsigned ones keeping their
+    /// bits.
+    /// </summary>
+    private static Operand CreateOperand(object value, Type type)
+    {
+        switch (Type.GetTypeCode(type))
+        {
+            case TypeCode.Boolean:
+            case TypeCode.Char:
+            case TypeCode.SByte:
+            case TypeCode.Byte:
+            case TypeCode.Int16:
+            case TypeCode.UInt16:
+            case TypeCode.Int32:
+                return new Int32Value(Convert.ToInt32(value));
+            case TypeCode.UInt32:
+                return new Int32Value(unchecked((int)Convert.ToUInt32(value)));
+            case TypeCode.Int64:
+                return new Int64Value(Convert.ToInt64(value));
+            case TypeCode.UInt64:
+                return new Int64Value(unchecked((long)Convert.ToUInt64(value)));
+            case TypeCode.Single:
+                return new SingleValue(Convert.ToSingle(value));
+            case TypeCode.Double:
+                return new DoubleValue(Convert.ToDouble(value));
+            default:
+                throw new ArgumentException();
+        }
+    }
+
     /// <summary>
     /// Computes a - b for the type picked by ResolveTypeCode. Any other type code throws
     /// InvalidOperationException.
@@ -141,7 +333,7 @@ public partial class StackMachine
                 var aVal = (isUnsigned ? a.Dereference() : a).ToSingle();
                 var bVal = (isUnsigned ? b.Dereference() : b).ToSingle();
                 float result = aVal * bVal;
-                return new DoubleValue(result);
+                return new SingleValue(result);
             }
             case TypeCode.Double:
             {
@@ -206,5 +398,28 @@ public partial class StackMachine
             default: // pointers and unsupported types
                 throw new InvalidOperationException();
         }
+    }
+
+    /// <summary>
+    /// Picks the type an operation on a and b runs in: Double, then Single, then a pointer's
+    /// native unsigned code, then Int64, then Int32; else a's own code, which the callers reject.
+    /// </summary>
+    private static TypeCode ResolveTypeCode(Operand a, Operand b)
+    {
+        var aCode = a.GetTypeCode();
+        var bCode = b.GetTypeCode();
+        if (aCode == TypeCode.Double || bCode == TypeCode.Double)
+            return TypeCode.Double;
+        if (aCode == TypeCode.Single || bCode == TypeCode.Single)
+            return TypeCode.Single;
+        if (a is PointerValue)
+            return aCode;
+        if (b is PointerValue)
+            return bCode;
+        if (aCode == TypeCode.Int64 || bCode == TypeCode.Int64)
+            return TypeCode.Int64;
+        if (aCode == TypeCode.Int32 || bCode == TypeCode.Int32)
+            return TypeCode.Int32;
+        return aCode;
     }
 }

@@ -13,7 +13,7 @@ public partial class StackMachine
     /// </summary>
     public void Push(object value, Type type = null)
     {
-        this.stack.Push(CreateOperand(value, type ?? value.GetType()));
+        this.stack.Push(CreateOperand(value, type ?? value?.GetType() ?? typeof(object)));
     }
 
     /// <summary>
@@ -117,6 +117,12 @@ public partial class StackMachine
             case "conv.r8":
                 Push(this.stack.Pop().ToDouble());
                 break;
+            case "conv.i":
+                Push(this.stack.Pop().ToIntPtr());
+                break;
+            case "conv.u":
+                Push(this.stack.Pop().ToUIntPtr());
+                break;
             case "conv.ovf.i1":
             case "conv.ovf.i1.un":
                 Push(this.stack.Pop().ChangeType(typeof(sbyte), isUnsigned));
@@ -149,6 +155,14 @@ public partial class StackMachine
             case "conv.ovf.u8.un":
                 Push(this.stack.Pop().ChangeType(typeof(ulong), isUnsigned));
                 break;
+            case "conv.ovf.i":
+            case "conv.ovf.i.un":
+                Push(this.stack.Pop().ChangeType(typeof(IntPtr), isUnsigned));
+                break;
+            case "conv.ovf.u":
+            case "conv.ovf.u.un":
+                Push(this.stack.Pop().ChangeType(typeof(UIntPtr), isUnsigned));
+                break;
             case "conv.r.un":
                 Push(this.stack.Pop().ChangeType(typeof(double), true));
                 break;
@@ -166,10 +180,22 @@ public partial class StackMachine
     /// <summary>
     /// Builds the operand that holds a value of the given type in its stack form: the integers
     /// up to 32 bits as Int32Value and the 64-bit ones as Int64Value, unsigned ones keeping their
-    /// bits.
+    /// bits. Null and other value types go to HandleValue, which refuses class instances.
     /// </summary>
     private static Operand CreateOperand(object value, Type type)
     {
+        if (type == typeof(IntPtr))
+            return new IntPtrHolder((IntPtr)value);
+        if (type == typeof(UIntPtr))
+            return new UIntPtrHolder((UIntPtr)value);
+        if (type.IsEnum)
+            return new EnumHolder((Enum)value);
+        if (type.IsPointer)
+            return new PointerValue(value, type);
+        if (typeof(MethodBase).IsAssignableFrom(type))
+            return new MethodBaseHolder((MethodBase)value);
+        if (type.IsArray)
+            return new ArgumentList((Array)value);
         switch (Type.GetTypeCode(type))
         {
             case TypeCode.Boolean:
@@ -191,7 +217,7 @@ public partial class StackMachine
             case TypeCode.Double:
                 return new DoubleValue(Convert.ToDouble(value));
             default:
-                throw new ArgumentException();
+                return new HandleValue(value);
         }
     }
 

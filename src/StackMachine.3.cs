@@ -896,5 +896,10 @@ public partial class StackMachine
         {
             return (ulong)Pointer.Unbox(this.pointerValue);
         }
+
+        public override unsafe IntPtr ToIntPtr()
+        {
+            return new IntPtr(Pointer.Unbox(this.pointerValue));
+        }
     }
 }

@@ -628,6 +628,15 @@ public partial class StackMachine {
             throw new System.InvalidOperationException();
         }
 
+        public override void SetValue(object value) {
+            // Only value types can be written to the address.
+            if (type.IsValueType) {
+                System.Runtime.InteropServices.Marshal.StructureToPtr(value, address, false);
+                return;
+            }
+            throw new System.InvalidOperationException();
+        }
+
     }
 
 }

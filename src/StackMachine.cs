@@ -7,6 +7,8 @@ public partial class StackMachine
 {
     private readonly Stack<Operand> stack = new Stack<Operand>();
 
+    private readonly List<Operand> locals = new List<Operand>();
+
     /// <summary>
     /// Puts a CLR value on the stack as the operand for its type, the value's own type when none
     /// is given.
@@ -166,6 +168,39 @@ public partial class StackMachine
             case "conv.r.un":
                 Push(this.stack.Pop().ChangeType(typeof(double), true));
                 break;
+            // A later write through a reference must not change a value already on the stack.
+            case "ldloc":
+                this.stack.Push(this.locals[(int)operand].Clone());
+                break;
+            case "stloc":
+                while (this.locals.Count <= (int)operand)
+                    this.locals.Add(null);
+                this.locals[(int)operand] = this.stack.Pop();
+                break;
+            case "ldloca":
+                this.stack.Push(new WrappedItem(this.locals[(int)operand]));
+                break;
+            case "ldsflda":
+                this.stack.Push(new FieldHolder((FieldInfo)operand, null));
+                break;
+            case "ldflda":
+                this.stack.Push(new FieldHolder((FieldInfo)operand, this.stack.Pop().GetValue()));
+                break;
+            case "ldelema":
+            {
+                var index = this.stack.Pop().ToInt322();
+                this.stack.Push(new ArrayElementHolder((Array)this.stack.Pop().GetValue(), index));
+                break;
+            }
+            case "ldobj":
+                this.stack.Push(CreateOperand(Reference(this.stack.Pop(), (Type)operand).GetValue(), (Type)operand));
+                break;
+            case "stobj":
+            {
+                var value = this.stack.Pop();
+                Reference(this.stack.Pop(), (Type)operand).SetValue(value.GetValue());
+                break;
+            }
             default:
                 throw new InvalidOperationException();
         }
@@ -175,6 +210,15 @@ public partial class StackMachine
     {
         var right = this.stack.Pop();
         this.stack.Push(operation(this.stack.Pop(), right));
+    }
+
+    /// <summary>
+    /// Returns a reference as it is, and reads an address that is not one (a native int or a
+    /// pointer) as the place of a value of the given type.
+    /// </summary>
+    private static Operand Reference(Operand address, Type type)
+    {
+        return address.IsNull() ? address : new PointerHolder(address.ToIntPtr(), type);
     }
 
     /// <summary>

@@ -91,7 +91,7 @@ public partial class StackMachine
 
     /// <summary>
     /// The result is always -1, 0 or 1. If neither type is Object, Double, Single, Int64 or Int32,
-    /// the clamped fallback is returned.
+    /// or a floating operand is NaN, the clamped fallback is returned.
     /// </summary>
     private int Compare(Operand left, Operand right, bool isUnsigned, int fallback)
     {
@@ -114,13 +114,14 @@ public partial class StackMachine
         // converted to it before comparing.
         if (leftType == TypeCode.Double || rightType == TypeCode.Double)
         {
-            // CompareTo orders NaN below every number and equal to itself, so NaN never makes the
-            // result fall back.
-            result = left.ToDouble().CompareTo(right.ToDouble());
+            // A NaN leaves the operands unordered, so the result falls back.
+            if (!double.IsNaN(left.ToDouble()) && !double.IsNaN(right.ToDouble()))
+                result = left.ToDouble().CompareTo(right.ToDouble());
         }
         else if (leftType == TypeCode.Single || rightType == TypeCode.Single)
         {
-            result = left.ToSingle().CompareTo(right.ToSingle());
+            if (!float.IsNaN(left.ToSingle()) && !float.IsNaN(right.ToSingle()))
+                result = left.ToSingle().CompareTo(right.ToSingle());
         }
         else if (leftType == TypeCode.Int64 || rightType == TypeCode.Int64)
         {

@@ -77,17 +77,17 @@ public partial class StackMachine
             case "shr.un":
                 ExecuteBinary((a, b) => ShiftRight(a, b, isUnsigned));
                 break;
-            // The fallback is the one that gives 0 when Compare cannot order the operands.
+            // When Compare cannot order the operands, its fallback gives 0, or 1 for the .un forms.
             case "ceq":
                 ExecuteBinary((a, b) => new Int32Value(Compare(a, b, false, 1) == 0 ? 1 : 0));
                 break;
             case "cgt":
             case "cgt.un":
-                ExecuteBinary((a, b) => new Int32Value(Compare(a, b, isUnsigned, 0) > 0 ? 1 : 0));
+                ExecuteBinary((a, b) => new Int32Value(Compare(a, b, isUnsigned, isUnsigned ? 1 : 0) > 0 ? 1 : 0));
                 break;
             case "clt":
             case "clt.un":
-                ExecuteBinary((a, b) => new Int32Value(Compare(a, b, isUnsigned, 0) < 0 ? 1 : 0));
+                ExecuteBinary((a, b) => new Int32Value(Compare(a, b, isUnsigned, isUnsigned ? -1 : 0) < 0 ? 1 : 0));
                 break;
             case "conv.i1":
                 Push(this.stack.Pop().ToSByte());

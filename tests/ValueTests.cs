@@ -100,11 +100,11 @@ public class ValueTests
     }
 
     [Fact]
-    public void NaNComparesBelowEveryNumberAndEqualToItself()
+    public void NaNIsUnordered()
     {
-        Assert.Equal(1, Run(OpCodes.Ceq, double.NaN, double.NaN));
-        Assert.Equal(1, Run(OpCodes.Clt, float.NaN, 1f));
-        Assert.Equal(1, Run(OpCodes.Cgt_Un, 1.0, double.NaN));
+        Assert.Equal(0, Run(OpCodes.Ceq, double.NaN, double.NaN));
+        Assert.Equal(0, Run(OpCodes.Clt, float.NaN, 1f));
+        Assert.Equal(1, Run(OpCodes.Clt_Un, 1.0, double.NaN));
     }
 
     [Fact]

@@ -115,13 +115,17 @@ public partial class StackMachine
         if (leftType == TypeCode.Double || rightType == TypeCode.Double)
         {
             // A NaN leaves the operands unordered, so the result falls back.
-            if (!double.IsNaN(left.ToDouble()) && !double.IsNaN(right.ToDouble()))
-                result = left.ToDouble().CompareTo(right.ToDouble());
+            double leftdouble = left.ToDouble();
+            double rightdouble = right.ToDouble();
+            if (!double.IsNaN(leftdouble) && !double.IsNaN(rightdouble))
+                result = leftdouble.CompareTo(rightdouble);
         }
         else if (leftType == TypeCode.Single || rightType == TypeCode.Single)
         {
-            if (!float.IsNaN(left.ToSingle()) && !float.IsNaN(right.ToSingle()))
-                result = left.ToSingle().CompareTo(right.ToSingle());
+            float leftfloat = left.ToSingle();
+            float rightfloat = right.ToSingle();
+            if (!float.IsNaN(leftfloat) && !float.IsNaN(rightfloat))
+                result = leftfloat.CompareTo(rightfloat);
         }
         else if (leftType == TypeCode.Int64 || rightType == TypeCode.Int64)
         {

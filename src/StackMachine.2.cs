@@ -19,8 +19,8 @@ public partial class StackMachine
                 uint rightuint = right.ToUInt32();
                 return new Int32Value((int)(leftuint % rightuint));
             }
-            int leftint = left.ToInt322();
-            int rightint = right.ToInt322();
+            int leftint = left.ToInt32();
+            int rightint = right.ToInt32();
             return new Int32Value(leftint % rightint);
         }
         if (typeCode == TypeCode.Int64)
@@ -31,8 +31,8 @@ public partial class StackMachine
                 ulong rightulong = right.ToUInt64();
                 return new Int64Value((long)(leftulong % rightulong));
             }
-            long leftlong = left.ToInt642();
-            long rightlong = right.ToInt642();
+            long leftlong = left.ToInt64();
+            long rightlong = right.ToInt64();
             return new Int64Value(leftlong % rightlong);
         }
         throw new InvalidOperationException();
@@ -44,9 +44,9 @@ public partial class StackMachine
         switch (typeCode)
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() ^ right.ToInt322());
+                return new Int32Value(left.ToInt32() ^ right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() ^ right.ToInt642());
+                return new Int64Value(left.ToInt64() ^ right.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(IntPtr.Size != 4 ? 0f : float.NaN);
             case TypeCode.Double:
@@ -61,9 +61,9 @@ public partial class StackMachine
         switch (typeCode)
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() | right.ToInt322());
+                return new Int32Value(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() | right.ToInt642());
+                return new Int64Value(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(IntPtr.Size != 4 ? 0f : float.NaN);
             case TypeCode.Double:
@@ -78,9 +78,9 @@ public partial class StackMachine
         switch (typeCode)
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() & right.ToInt322());
+                return new Int32Value(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() & right.ToInt642());
+                return new Int64Value(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(IntPtr.Size != 4 ? 0f : float.NaN);
             case TypeCode.Double:
@@ -132,14 +132,14 @@ public partial class StackMachine
             if (isUnsigned)
                 result = left.ToUInt64().CompareTo(right.ToUInt64());
             else
-                result = left.ToInt642().CompareTo(right.ToInt642());
+                result = left.ToInt64().CompareTo(right.ToInt64());
         }
         else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32)
         {
             if (isUnsigned)
                 result = left.ToUInt32().CompareTo(right.ToUInt32());
             else
-                result = left.ToInt322().CompareTo(right.ToInt322());
+                result = left.ToInt32().CompareTo(right.ToInt32());
         }
         if (result < 0)
             result = -1;
@@ -152,9 +152,9 @@ public partial class StackMachine
     {
         TypeCode typeCode = operand.GetTypeCode();
         if (typeCode == TypeCode.Int32)
-            return new Int32Value(~operand.ToInt322());
+            return new Int32Value(~operand.ToInt32());
         if (typeCode == TypeCode.Int64)
-            return new Int64Value(~operand.ToInt642());
+            return new Int64Value(~operand.ToInt64());
         throw new InvalidOperationException();
     }
 
@@ -166,9 +166,9 @@ public partial class StackMachine
         switch (operand.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(-operand.ToInt322());
+                return new Int32Value(-operand.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(-operand.ToInt642());
+                return new Int64Value(-operand.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(-operand.ToSingle());
             case TypeCode.Double:
@@ -188,13 +188,13 @@ public partial class StackMachine
             if (isUnsigned)
             {
                 uint valueuint = value.ToUInt32();
-                int shiftuint = count.ToInt322();
+                int shiftuint = count.ToInt32();
                 // The uint shift is logical and fills with zeros. For example, -8 >> 1 gives
                 // 0x7FFFFFFC here, but -4 in the signed branch.
                 return new Int32Value((int)(valueuint >> (shiftuint & 31)));
             }
-            int valueint = value.ToInt322();
-            int shiftint = count.ToInt322();
+            int valueint = value.ToInt32();
+            int shiftint = count.ToInt32();
             // Masking the count keeps the CLR rule that only the low 5 bits count, so a count of
             // 33 shifts by 1.
             return new Int32Value(valueint >> (shiftint & 31));
@@ -204,11 +204,11 @@ public partial class StackMachine
             if (isUnsigned)
             {
                 ulong valueulong = value.ToUInt64();
-                int shiftulong = count.ToInt322();
+                int shiftulong = count.ToInt32();
                 return new Int64Value((long)(valueulong >> (shiftulong & 63)));
             }
-            long valuelong = value.ToInt642();
-            int shiftlong = count.ToInt322();
+            long valuelong = value.ToInt64();
+            int shiftlong = count.ToInt32();
             // Only the low 6 bits of the count are used. A count of 65 shifts by 1.
             return new Int64Value(valuelong >> (shiftlong & 63));
         }
@@ -220,16 +220,16 @@ public partial class StackMachine
         TypeCode typeCode = value.GetTypeCode();
         if (typeCode == TypeCode.Int32)
         {
-            int valueint = value.ToInt322();
-            int shiftint = count.ToInt322();
+            int valueint = value.ToInt32();
+            int shiftint = count.ToInt32();
             // The left shift has no unsigned form because the resulting bits are the same either
             // way.
             return new Int32Value(valueint << (shiftint & 31));
         }
         if (typeCode == TypeCode.Int64)
         {
-            long valuelong = value.ToInt642();
-            int shiftlong = count.ToInt322();
+            long valuelong = value.ToInt64();
+            int shiftlong = count.ToInt32();
             return new Int64Value(valuelong << (shiftlong & 63));
         }
         throw new InvalidOperationException();

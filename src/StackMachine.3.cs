@@ -33,9 +33,9 @@ public partial class StackMachine
 
         public abstract short ToInt16();
 
-        public abstract int ToInt322();
+        public abstract int ToInt32();
 
-        public abstract long ToInt642();
+        public abstract long ToInt64();
 
         public abstract ushort ToUInt16();
 
@@ -123,12 +123,12 @@ public partial class StackMachine
             throw new InvalidOperationException();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             throw new InvalidOperationException();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             throw new InvalidOperationException();
         }
@@ -230,12 +230,12 @@ public partial class StackMachine
             return (short)this.intValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return this.intValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return this.intValue;
         }
@@ -410,12 +410,12 @@ public partial class StackMachine
             return (short)this.longValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)this.longValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return this.longValue;
         }
@@ -554,12 +554,12 @@ public partial class StackMachine
             return (short)this.floatValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)this.floatValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)this.floatValue;
         }
@@ -705,12 +705,12 @@ public partial class StackMachine
             return (short)this.doubleValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)this.doubleValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)this.doubleValue;
         }
@@ -877,7 +877,7 @@ public partial class StackMachine
             return this.pointerValue;
         }
 
-        public override unsafe int ToInt322()
+        public override unsafe int ToInt32()
         {
             return (int)Pointer.Unbox(this.pointerValue);
         }
@@ -887,7 +887,7 @@ public partial class StackMachine
             return (uint)Pointer.Unbox(this.pointerValue);
         }
 
-        public override unsafe long ToInt642()
+        public override unsafe long ToInt64()
         {
             return (long)Pointer.Unbox(this.pointerValue);
         }

@@ -313,12 +313,12 @@ public partial class StackMachine {
             return wrapped.ToInt16();
         }
 
-        public override int ToInt322() {
-            return wrapped.ToInt322();
+        public override int ToInt32() {
+            return wrapped.ToInt32();
         }
 
-        public override long ToInt642() {
-            return wrapped.ToInt642();
+        public override long ToInt64() {
+            return wrapped.ToInt64();
         }
 
         public override byte ToByte() {
@@ -416,12 +416,12 @@ public partial class StackMachine {
             return wrapped.ToInt16();
         }
 
-        public override int ToInt322() {
-            return wrapped.ToInt322();
+        public override int ToInt32() {
+            return wrapped.ToInt32();
         }
 
-        public override long ToInt642() {
-            return wrapped.ToInt642();
+        public override long ToInt64() {
+            return wrapped.ToInt64();
         }
 
         public override byte ToByte() {
@@ -547,16 +547,16 @@ public partial class StackMachine {
             return wrapped.ToUInt16();
         }
 
-        public override int ToInt322() {
-            return wrapped.ToInt322();
+        public override int ToInt32() {
+            return wrapped.ToInt32();
         }
 
         public override uint ToUInt32() {
             return wrapped.ToUInt32();
         }
 
-        public override long ToInt642() {
-            return wrapped.ToInt642();
+        public override long ToInt64() {
+            return wrapped.ToInt64();
         }
 
         public override ulong ToUInt64() {
@@ -575,9 +575,9 @@ public partial class StackMachine {
             long value;
             // The width follows the process: 64-bit reads the full long, 32-bit widens the int.
             if (System.IntPtr.Size != 4) {
-                value = ToInt642();
+                value = ToInt64();
             } else {
-                value = ToInt322();
+                value = ToInt32();
             }
             return new System.IntPtr(value);
         }

@@ -96,10 +96,10 @@ public partial class StackMachine
                 Push(this.stack.Pop().ToInt16());
                 break;
             case "conv.i4":
-                Push(this.stack.Pop().ToInt322());
+                Push(this.stack.Pop().ToInt32());
                 break;
             case "conv.i8":
-                Push(this.stack.Pop().ToInt642());
+                Push(this.stack.Pop().ToInt64());
                 break;
             case "conv.u1":
                 Push(this.stack.Pop().ToByte());
@@ -188,7 +188,7 @@ public partial class StackMachine
                 break;
             case "ldelema":
             {
-                var index = this.stack.Pop().ToInt322();
+                var index = this.stack.Pop().ToInt32();
                 this.stack.Push(new ArrayElementHolder((Array)this.stack.Pop().GetValue(), index));
                 break;
             }
@@ -331,8 +331,8 @@ public partial class StackMachine
         }
         else
         {
-            var aVal = a.ToInt322();
-            var bVal = b.ToInt322();
+            var aVal = a.ToInt32();
+            var bVal = b.ToInt32();
             // With checkOverflow, int.MinValue - 1 throws OverflowException. Otherwise it wraps to
             // int.MaxValue.
             return checkOverflow ? checked(aVal - bVal) : unchecked(aVal - bVal);
@@ -353,8 +353,8 @@ public partial class StackMachine
         }
         else
         {
-            var aVal = a.ToInt642();
-            var bVal = b.ToInt642();
+            var aVal = a.ToInt64();
+            var bVal = b.ToInt64();
             return checkOverflow ? checked(aVal - bVal) : unchecked(aVal - bVal);
         }
     }
@@ -378,8 +378,8 @@ public partial class StackMachine
                 }
                 else
                 {
-                    var aVal = a.ToInt322();
-                    var bVal = b.ToInt322();
+                    var aVal = a.ToInt32();
+                    var bVal = b.ToInt32();
                     var result = checkOverflow ? checked(aVal * bVal) : unchecked(aVal * bVal);
                     return new Int32Value(result);
                 }
@@ -393,8 +393,8 @@ public partial class StackMachine
                 }
                 else
                 {
-                    var aVal = a.ToInt642();
-                    var bVal = b.ToInt642();
+                    var aVal = a.ToInt64();
+                    var bVal = b.ToInt64();
                     var result = checkOverflow ? checked(aVal * bVal) : unchecked(aVal * bVal);
                     return new Int64Value(result);
                 }
@@ -436,8 +436,8 @@ public partial class StackMachine
                 }
                 else
                 {
-                    var aVal = a.ToInt322();
-                    var bVal = b.ToInt322();
+                    var aVal = a.ToInt32();
+                    var bVal = b.ToInt32();
                     return new Int32Value(aVal / bVal);
                 }
             case TypeCode.Int64:
@@ -449,8 +449,8 @@ public partial class StackMachine
                 }
                 else
                 {
-                    var aVal = a.ToInt642();
-                    var bVal = b.ToInt642();
+                    var aVal = a.ToInt64();
+                    var bVal = b.ToInt64();
                     return new Int64Value(aVal / bVal);
                 }
             case TypeCode.Single:

@@ -13,7 +13,7 @@ public partial class StackMachine
 
         public abstract TypeCode GetTypeCode();
 
-        public abstract Operand Dereference();
+        public abstract Operand AsUnsigned();
 
         public abstract Operand Clone();
 
@@ -73,7 +73,7 @@ public partial class StackMachine
             return TypeCode.Object;
         }
 
-        public override Operand Dereference()
+        public override Operand AsUnsigned()
         {
             return this;
         }
@@ -284,7 +284,7 @@ public partial class StackMachine
             return new UIntPtr((uint)this.intValue);
         }
 
-        public override Operand Dereference()
+        public override Operand AsUnsigned()
         {
             // Reinterprets the same 32 bits as unsigned.
             return new UInt32Value((uint)this.intValue);
@@ -362,7 +362,7 @@ public partial class StackMachine
             return TypeCode.Int64;
         }
 
-        public override Operand Dereference()
+        public override Operand AsUnsigned()
         {
             // Reinterprets the same 64 bits as unsigned.
             return new UInt64Value((ulong)this.longValue);
@@ -797,7 +797,7 @@ public partial class StackMachine
     }
 
     /// <summary>
-    /// The unsigned reading of an Int32Value's bits, as Dereference gives it.
+    /// The unsigned reading of an Int32Value's bits, as AsUnsigned gives it.
     /// </summary>
     private sealed class UInt32Value : EmptyValue
     {
@@ -820,7 +820,7 @@ public partial class StackMachine
     }
 
     /// <summary>
-    /// The unsigned reading of an Int64Value's bits, as Dereference gives it.
+    /// The unsigned reading of an Int64Value's bits, as AsUnsigned gives it.
     /// </summary>
     private sealed class UInt64Value : EmptyValue
     {

@@ -499,8 +499,8 @@ public partial class StackMachine {
             }
         }
 
-        public override StackMachine.Operand Dereference() {
-            return wrapped.Dereference();
+        public override StackMachine.Operand AsUnsigned() {
+            return wrapped.AsUnsigned();
         }
 
         public override System.Type GetClrType() {
@@ -526,7 +526,7 @@ public partial class StackMachine {
                 throw new System.ArgumentException();
             }
             enumValue = (System.Enum)value;
-            // wrapped follows enumValue on every write, and all conversions and Dereference go
+            // wrapped follows enumValue on every write, and all conversions and AsUnsigned go
             // through it.
             wrapped = FromEnum(enumValue);
         }

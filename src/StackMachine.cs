@@ -298,14 +298,14 @@ public partial class StackMachine
             }
             case TypeCode.Single:
             {
-                var aVal = (isUnsigned ? a.Dereference() : a).ToSingle();
-                var bVal = (isUnsigned ? b.Dereference() : b).ToSingle();
+                var aVal = (isUnsigned ? a.AsUnsigned() : a).ToSingle();
+                var bVal = (isUnsigned ? b.AsUnsigned() : b).ToSingle();
                 return new SingleValue(aVal - bVal);
             }
             case TypeCode.Double:
             {
-                var aVal = (isUnsigned ? a.Dereference() : a).ToDouble();
-                var bVal = (isUnsigned ? b.Dereference() : b).ToDouble();
+                var aVal = (isUnsigned ? a.AsUnsigned() : a).ToDouble();
+                var bVal = (isUnsigned ? b.AsUnsigned() : b).ToDouble();
                 return new DoubleValue(aVal - bVal);
             }
             default:
@@ -400,15 +400,15 @@ public partial class StackMachine
                 }
             case TypeCode.Single:
             {
-                var aVal = (isUnsigned ? a.Dereference() : a).ToSingle();
-                var bVal = (isUnsigned ? b.Dereference() : b).ToSingle();
+                var aVal = (isUnsigned ? a.AsUnsigned() : a).ToSingle();
+                var bVal = (isUnsigned ? b.AsUnsigned() : b).ToSingle();
                 float result = aVal * bVal;
                 return new SingleValue(result);
             }
             case TypeCode.Double:
             {
-                var aVal = (isUnsigned ? a.Dereference() : a).ToDouble();
-                var bVal = (isUnsigned ? b.Dereference() : b).ToDouble();
+                var aVal = (isUnsigned ? a.AsUnsigned() : a).ToDouble();
+                var bVal = (isUnsigned ? b.AsUnsigned() : b).ToDouble();
                 return new DoubleValue(aVal * bVal);
             }
             default: // pointers and unsupported types
@@ -455,14 +455,14 @@ public partial class StackMachine
                 }
             case TypeCode.Single:
             {
-                var aVal = (isUnsigned ? a.Dereference() : a).ToSingle();
-                var bVal = (isUnsigned ? b.Dereference() : b).ToSingle();
+                var aVal = (isUnsigned ? a.AsUnsigned() : a).ToSingle();
+                var bVal = (isUnsigned ? b.AsUnsigned() : b).ToSingle();
                 return new SingleValue(aVal / bVal);
             }
             case TypeCode.Double:
             {
-                var aVal = (isUnsigned ? a.Dereference() : a).ToDouble();
-                var bVal = (isUnsigned ? b.Dereference() : b).ToDouble();
+                var aVal = (isUnsigned ? a.AsUnsigned() : a).ToDouble();
+                var bVal = (isUnsigned ? b.AsUnsigned() : b).ToDouble();
                 return new DoubleValue(aVal / bVal);
             }
             default: // pointers and unsupported types

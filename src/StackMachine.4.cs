@@ -357,8 +357,8 @@ public partial class StackMachine {
             return nativeValue.ToPointer();
         }
 
-        public override object ChangeType(System.Type type, bool overflowCheck) {
-            return wrapped.ChangeType(type, overflowCheck);
+        public override object ChangeType(System.Type type, bool fromUnsigned) {
+            return wrapped.ChangeType(type, fromUnsigned);
         }
 
     }
@@ -460,8 +460,8 @@ public partial class StackMachine {
             return nativeValue.ToPointer();
         }
 
-        public override object ChangeType(System.Type type, bool overflowCheck) {
-            return wrapped.ChangeType(type, overflowCheck);
+        public override object ChangeType(System.Type type, bool fromUnsigned) {
+            return wrapped.ChangeType(type, fromUnsigned);
         }
 
     }
@@ -592,8 +592,8 @@ public partial class StackMachine {
             return new System.UIntPtr(value);
         }
 
-        public override object ChangeType(System.Type type, bool overflowCheck) {
-            return wrapped.ChangeType(type, overflowCheck);
+        public override object ChangeType(System.Type type, bool fromUnsigned) {
+            return wrapped.ChangeType(type, fromUnsigned);
         }
 
     }

@@ -19,7 +19,7 @@ public partial class StackMachine
 
         public abstract object GetValue();
 
-        public abstract void SetValue(object other);
+        public abstract void SetValue(object value);
 
         public abstract bool IsNull();
 
@@ -88,7 +88,7 @@ public partial class StackMachine
             throw new InvalidOperationException();
         }
 
-        public override void SetValue(object other)
+        public override void SetValue(object value)
         {
             throw new InvalidOperationException();
         }
@@ -183,9 +183,9 @@ public partial class StackMachine
     {
         private int intValue;
 
-        public Int32Value(int other)
+        public Int32Value(int value)
         {
-            this.intValue = other;
+            this.intValue = value;
         }
 
         public override Type GetClrType() => typeof(int);
@@ -205,9 +205,9 @@ public partial class StackMachine
             return (int)this.intValue;
         }
 
-        public override void SetValue(object other)
+        public override void SetValue(object value)
         {
-            this.intValue = Convert.ToInt32(other);
+            this.intValue = Convert.ToInt32(value);
         }
 
         public override bool ToBoolean()
@@ -350,9 +350,9 @@ public partial class StackMachine
     {
         private long longValue;
 
-        public Int64Value(long other)
+        public Int64Value(long value)
         {
-            this.longValue = other;
+            this.longValue = value;
         }
 
         public override Type GetClrType() => typeof(long);
@@ -378,11 +378,11 @@ public partial class StackMachine
             return (long)this.longValue;
         }
 
-        public override void SetValue(object other)
+        public override void SetValue(object value)
         {
             // Convert.ToInt64 rounds floating input to the nearest even integer (2.5 becomes 2)
             // and throws OverflowException when out of range.
-            this.longValue = Convert.ToInt64(other);
+            this.longValue = Convert.ToInt64(value);
         }
 
         public override bool ToBoolean()
@@ -514,9 +514,9 @@ public partial class StackMachine
     {
         private float floatValue;
 
-        public SingleValue(float other)
+        public SingleValue(float value)
         {
-            this.floatValue = other;
+            this.floatValue = value;
         }
 
         public override Type GetClrType() => typeof(float);
@@ -533,9 +533,9 @@ public partial class StackMachine
             return this.floatValue;
         }
 
-        public override void SetValue(object other)
+        public override void SetValue(object value)
         {
-            this.floatValue = Convert.ToSingle(other);
+            this.floatValue = Convert.ToSingle(value);
         }
 
         public override bool ToBoolean()
@@ -657,9 +657,9 @@ public partial class StackMachine
     {
         private double doubleValue;
 
-        public DoubleValue(double other)
+        public DoubleValue(double value)
         {
-            this.doubleValue = other;
+            this.doubleValue = value;
         }
 
         public override Type GetClrType()
@@ -683,11 +683,11 @@ public partial class StackMachine
             return result;
         }
 
-        public override void SetValue(object other)
+        public override void SetValue(object value)
         {
             // An unboxing cast, so only a boxed double is accepted; a boxed int or float throws
             // InvalidCastException.
-            this.doubleValue = (double)other;
+            this.doubleValue = (double)value;
         }
 
         public override bool ToBoolean()
@@ -803,9 +803,9 @@ public partial class StackMachine
     {
         private uint uintValue;
 
-        public UInt32Value(uint other)
+        public UInt32Value(uint value)
         {
-            this.uintValue = other;
+            this.uintValue = value;
         }
 
         public override float ToSingle()
@@ -826,9 +826,9 @@ public partial class StackMachine
     {
         private ulong ulongValue;
 
-        public UInt64Value(ulong other)
+        public UInt64Value(ulong value)
         {
-            this.ulongValue = other;
+            this.ulongValue = value;
         }
 
         public override float ToSingle()

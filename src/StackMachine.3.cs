@@ -202,7 +202,7 @@ public partial class StackMachine
 
         public override object GetValue()
         {
-            return (int)this.intValue;
+            return this.intValue;
         }
 
         public override void SetValue(object value)
@@ -375,7 +375,7 @@ public partial class StackMachine
 
         public override object GetValue()
         {
-            return (long)this.longValue;
+            return this.longValue;
         }
 
         public override void SetValue(object value)
@@ -463,7 +463,7 @@ public partial class StackMachine
             // UIntPtr constructor throw.
             if (UIntPtr.Size == 4)
             {
-                return new UIntPtr((uint)(ulong)this.longValue);
+                return new UIntPtr((uint)this.longValue);
             }
 
             return new UIntPtr((ulong)this.longValue);
@@ -679,8 +679,7 @@ public partial class StackMachine
 
         public override object GetValue()
         {
-            double result = this.doubleValue;
-            return result;
+            return this.doubleValue;
         }
 
         public override void SetValue(object value)

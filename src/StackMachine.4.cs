@@ -217,9 +217,8 @@ public partial class StackMachine {
             // UIntPtr.
             generator.Emit(System.Reflection.Emit.OpCodes.Conv_U);
             generator.Emit(System.Reflection.Emit.OpCodes.Ret);
-            // Invoke returns the UIntPtr boxed, so the cast below unboxes it.
-            object result = method.Invoke(null, new object[] { array, index });
-            return (System.UIntPtr)result;
+            // Invoke returns the UIntPtr boxed, so the cast unboxes it.
+            return (System.UIntPtr)method.Invoke(null, new object[] { array, index });
         }
 
     }
@@ -253,9 +252,8 @@ public partial class StackMachine {
         }
 
         public override System.IntPtr ToIntPtr() {
-            System.RuntimeMethodHandle handle = method.MethodHandle;
             // Returns the address of the method's code, not the handle itself.
-            return handle.GetFunctionPointer();
+            return method.MethodHandle.GetFunctionPointer();
         }
 
     }

@@ -402,8 +402,7 @@ public partial class StackMachine
             {
                 var aVal = (isUnsigned ? a.AsUnsigned() : a).ToSingle();
                 var bVal = (isUnsigned ? b.AsUnsigned() : b).ToSingle();
-                float result = aVal * bVal;
-                return new SingleValue(result);
+                return new SingleValue(aVal * bVal);
             }
             case TypeCode.Double:
             {
